@@ -15,7 +15,7 @@ namespace Plugin.App.Helpers
             using var qrGenerator = new QRCodeGenerator();
             using var qrCodeData = qrGenerator.CreateQrCode(text, QRCodeGenerator.ECCLevel.Q);
             using var qrCode = new QRCode(qrCodeData);
-            using var bitmap = qrCode.GetGraphic(20, DrawingColor.Black, GetLightColorOrDefault());
+            using var bitmap = qrCode.GetGraphic(20, DrawingColor.Black, GetLightColorOrDefault(), true);
             return ConvertBitmapToBitmapImage(bitmap);
         }
 

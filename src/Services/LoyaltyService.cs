@@ -5,7 +5,6 @@ using System.Reactive.Subjects;
 using LazyCache;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Config;
-using Plugin.App.Models.EventArgs;
 using Plugin.App.Models.GuestScreen;
 using Plugin.Sdk.Extensions;
 using Plugin.Sdk.Extensions.Operations;

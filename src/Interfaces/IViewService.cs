@@ -1,0 +1,8 @@
+namespace Plugin.App.Interfaces;
+
+public interface IViewService
+{
+    void ShowGuestScreenConnection();
+
+    void ShowGuestScreenConfigurator();
+}
