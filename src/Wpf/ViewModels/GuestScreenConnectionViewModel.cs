@@ -18,10 +18,12 @@ public class GuestScreenConnectionViewModel : ReactiveObject
         IDeviceService deviceService)
     {
         Connections = configurationService.Get().AppSettings.Connections;
-        QrCode = QrCodeHelper.GenerateQrCode(deviceService.TryGetDeviceGuid().ToString());
+        _deviceGuid = deviceService.TryGetDeviceGuid().ToString();
     }
+
+    private readonly string _deviceGuid;
 
     public List<AppConnection> Connections { get; }
 
-    public BitmapImage QrCode { get; }
+    public BitmapImage QrCode => QrCodeHelper.GenerateQrCode(_deviceGuid);
 }
