@@ -90,7 +90,7 @@ namespace TerminalService.Sdk
 
         private readonly Dictionary<string, Action<Guid, string>> _handlers = new();
 
-        /// <summary>Every task that the server was given.</summary>
+        /// <summary>Every task that the server was given; lock it to read it.</summary>
         public static List<ServerTask> Tasks { get; } = [];
 
         public TerminalServiceClient(Guid deviceId, string component, Dictionary<string, string> attributes = null)
@@ -123,9 +123,9 @@ namespace TerminalService.Sdk
                 Console.WriteLine($"[terminal-service] task {task.Method} -> {component} " +
                                   $"{JsonConvert.SerializeObject(filter?.Attributes)}: {task.Payload}");
                 List<Action<Guid, string>> receivers;
+                lock (Tasks) Tasks.Add(task);
                 lock (Clients)
                 {
-                    Tasks.Add(task);
                     receivers = Clients
                         .Where(c => c.Component == component
                                     && (filter?.Attributes ?? new()).All(a => c.Attributes.TryGetValue(a.Key, out var v) && v == a.Value))
@@ -157,7 +157,7 @@ namespace TerminalService.Sdk
         {
             var json = JsonConvert.SerializeObject(result);
             Console.WriteLine($"[terminal-service] task {taskId} completed {status}: {json}");
-            lock (Clients)
+            lock (Tasks)
             {
                 var task = Tasks.FirstOrDefault(x => x.Id == taskId);
                 if (task != null)
