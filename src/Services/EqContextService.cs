@@ -277,7 +277,7 @@ public sealed class EqContextService : IEqContextService, IDisposable
             _dynamicContextChanged.OnNext(DynamicContext);
             _logger.Verbose("[{ServiceName}] Сработало событие изменения контекста электронной очереди: \n{Context}", 
                 nameof(EqContextService), JsonConvert.SerializeObject(DynamicContext, Formatting.Indented));
-            _lastContextJson = json;
+            _lastContextJson = JsonConvert.SerializeObject(DynamicContext);
         }
     }
 
