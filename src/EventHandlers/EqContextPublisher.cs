@@ -140,5 +140,6 @@ public sealed class EqContextPublisher : IEventsHandler
     /// <inheritdoc/>
     public void Dispose()
     {
+        _disposables.Dispose();
     }
 }
