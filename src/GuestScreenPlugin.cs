@@ -5,6 +5,8 @@ using System.Linq;
 using System.Reflection;
 using Autofac;
 using LazyCache;
+using LazyCache.Providers;
+using Microsoft.Extensions.Caching.Memory;
 using Plugin.App.Interfaces;
 using Plugin.App.Models.Config;
 using Plugin.App.Services;
@@ -50,7 +52,8 @@ public sealed class GuestScreenPlugin : IFrontPlugin
         builder.RegisterInstance(operations).As<IOperationService>().ExternallyOwned();
         builder.RegisterInstance(PluginContext.Notifications).As<INotificationService>().ExternallyOwned();
         builder.RegisterInstance(new LoggerConfiguration().WriteTo.Console().CreateLogger()).As<ILogger>();
-        builder.RegisterType<CachingService>().As<IAppCache>().SingleInstance();
+        builder.RegisterInstance(new CachingService(new MemoryCacheProvider(new MemoryCache(new MemoryCacheOptions()))))
+            .As<IAppCache>();
         builder.RegisterInstance(new RemoteConfigurationService<GuestScreenConfig>(configPath));
         builder.RegisterInstance(new GeneralConstantsService(ComponentKey, PluginLicenseModuleId, ReleaseType))
             .As<IGeneralConstantsService>();
