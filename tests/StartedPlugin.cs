@@ -26,7 +26,7 @@ public sealed class StartedPlugin : IDisposable
     private readonly TextWriter _console = Console.Out;
     private readonly StringWriter _output = new();
 
-    public StartedPlugin(GuestScreenConfig config = null, bool isMainTerminal = true)
+    public StartedPlugin(GuestScreenConfig config = null, bool isMainTerminal = true, Action<InMemoryHost> setUp = null)
     {
         Console.SetOut(_output);
         File.Delete(ConfigPath);
@@ -39,6 +39,7 @@ public sealed class StartedPlugin : IDisposable
         Host = new InMemoryHost(isMainTerminal);
         PluginContext.Operations = Host;
         PluginContext.Notifications = Host;
+        setUp?.Invoke(Host);
         Plugin = new GuestScreenPlugin();
     }
 
