@@ -50,6 +50,30 @@ public class EqTests
     }
 
     [Fact]
+    public void QueueAtTheStartTakesMixedKitchenOrdersAsTheKitchenWouldMoveThem()
+    {
+        void Mixed(InMemoryHost host, int number, params KitchenOrderItem[] items)
+        {
+            var order = new Order { Number = number };
+            host.SetOrder(order);
+            host.SetKitchenOrder(new KitchenOrder { BaseOrderId = order.Id, Items = items });
+        }
+
+        KitchenOrderItem Item(KitchenOrderItemProcessingStatus status, bool deleted = false) => new() { ProcessingStatus = status, Deleted = deleted };
+        using var plugin = new StartedPlugin(setUp: host =>
+        {
+            Mixed(host, 1, Item(KitchenOrderItemProcessingStatus.Idle), Item(KitchenOrderItemProcessingStatus.Processing1));
+            Mixed(host, 2, Item(KitchenOrderItemProcessingStatus.Served), Item(KitchenOrderItemProcessingStatus.Processed));
+            Mixed(host, 3, Item(KitchenOrderItemProcessingStatus.Idle, deleted: true), Item(KitchenOrderItemProcessingStatus.Processing2));
+            Mixed(host, 4, Item(KitchenOrderItemProcessingStatus.Idle));
+        });
+
+        var queue = LastContext().Queue;
+        Assert.Equal(["1", "3"], queue.InProgress.Select(x => x.Number));
+        Assert.Equal(["2"], queue.Ready.Select(x => x.Number));
+    }
+
+    [Fact]
     public void GuestNameAndLoyaltyTagFollowTheOrdersClient()
     {
         var config = new GuestScreenConfig();

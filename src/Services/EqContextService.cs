@@ -103,9 +103,7 @@ public sealed class EqContextService : IEqContextService, IDisposable
     private ElectronicQueueState InitializeQueue()
     {
         var activeOrders = _operationService.GetKitchenOrders()
-            .Where(x => x.Items.All(i => i.ProcessingStatus is 
-                not KitchenOrderItemProcessingStatus.Idle and 
-                < KitchenOrderItemProcessingStatus.Served))
+            .Where(x => x.IsInProgress() || x.IsReady())
             .Where(x => x.BaseOrderId != Guid.Empty)
             .Select(GetQueueOrderSummary)
             .Where(x => x != null)
