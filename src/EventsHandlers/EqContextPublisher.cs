@@ -13,7 +13,7 @@ using Serilog;
 using TerminalService.Sdk.Interfaces;
 using TerminalService.Sdk.Models.Terminals;
 
-namespace Plugin.App.EventHandlers;
+namespace Plugin.App.EventsHandlers;
 
 /// <summary>
 /// Публикатор контекстов электронной очереди в приложение электронной очереди.
