@@ -9,9 +9,9 @@ namespace Plugin.App.Extensions
     /// </summary>
     public static class KitchenOrderStatusExtensions
     {
-        private const int CookingStatus = 1;
-        private const int PreparedStatus = 5;
-        private const int ServedStatus = 6;
+        private const KitchenOrderItemProcessingStatus CookingStatus = KitchenOrderItemProcessingStatus.Processing1;
+        private const KitchenOrderItemProcessingStatus PreparedStatus = KitchenOrderItemProcessingStatus.Processed;
+        private const KitchenOrderItemProcessingStatus ServedStatus = KitchenOrderItemProcessingStatus.Served;
 
         /// <summary>
         /// kitchen-заказ взят в готовку — есть активные (не удалённые) блюда,
@@ -22,10 +22,10 @@ namespace Plugin.App.Extensions
         {
             return order.Items
                 .Where(i => !i.Deleted)
-                .Any(i => (int)i.ProcessingStatus >= CookingStatus) &&
+                .Any(i => i.ProcessingStatus >= CookingStatus) &&
                    order.Items
                        .Where(i => !i.Deleted)
-                       .Any(i => (int)i.ProcessingStatus < PreparedStatus);
+                       .Any(i => i.ProcessingStatus < PreparedStatus);
         }
 
         /// <summary>
@@ -36,10 +36,10 @@ namespace Plugin.App.Extensions
         {
             return order.Items
                 .Where(i => !i.Deleted)
-                .All(i => (int)i.ProcessingStatus >= PreparedStatus) &&
+                .All(i => i.ProcessingStatus >= PreparedStatus) &&
                    order.Items
                        .Where(i => !i.Deleted)
-                       .Any(i => (int)i.ProcessingStatus < ServedStatus);
+                       .Any(i => i.ProcessingStatus < ServedStatus);
         }
 
         /// <summary>
@@ -49,10 +49,10 @@ namespace Plugin.App.Extensions
         {
             return order.KitchenOrder.Items
                 .Where(i => !i.Deleted)
-                .Any(i => (int)i.ProcessingStatus >= CookingStatus) &&
+                .Any(i => i.ProcessingStatus >= CookingStatus) &&
                    order.KitchenOrder.Items
                        .Where(i => !i.Deleted)
-                       .Any(i => (int)i.ProcessingStatus < PreparedStatus);
+                       .Any(i => i.ProcessingStatus < PreparedStatus);
         }
 
         /// <inheritdoc cref="IsReady(IKitchenOrder)"/>
@@ -60,10 +60,10 @@ namespace Plugin.App.Extensions
         {
             return order.KitchenOrder.Items
                 .Where(i => !i.Deleted)
-                .All(i => (int)i.ProcessingStatus >= PreparedStatus) &&
+                .All(i => i.ProcessingStatus >= PreparedStatus) &&
                    order.KitchenOrder.Items
                        .Where(i => !i.Deleted)
-                       .Any(i => (int)i.ProcessingStatus < ServedStatus);
+                       .Any(i => i.ProcessingStatus < ServedStatus);
         }
     }
 }
