@@ -131,10 +131,9 @@ public sealed class EqContextPublisher : IEventsHandler
             return;
         }
 
-        var t = _templateTaskBody;
-        t.Payload = context;
-        _terminalService.BulkCreateTaskAsync(TargetComponentName, _terminalGroupFilter, [ t ]);
-        _terminalService.BulkCreateTaskAsync(TargetComponentName, _restaurantFilter, [ t ]);
+        _templateTaskBody.Payload = context;
+        _terminalService.BulkCreateTaskAsync(TargetComponentName, _terminalGroupFilter, [ _templateTaskBody ]);
+        _terminalService.BulkCreateTaskAsync(TargetComponentName, _restaurantFilter, [ _templateTaskBody ]);
     }
     
     /// <inheritdoc/>

@@ -9,7 +9,7 @@ namespace Plugin.App.Helpers
     {
         public static bool IsMainTerminal(IOperationService operationService, IAppCache appCache)
         {
-            var result = appCache.GetOrAdd(nameof(IsMainTerminal),
+            return appCache.GetOrAdd(nameof(IsMainTerminal),
                 entry =>
                 {
                     entry.AbsoluteExpirationRelativeToNow = 10.Minutes();
@@ -21,8 +21,6 @@ namespace Plugin.App.Helpers
 
                     return true;
                 });
-
-            return result;
         }
     }
 }

@@ -292,9 +292,7 @@ public sealed class EqContextService : IEqContextService, IDisposable
             return null;
         }
 
-        var client = _operationService.TryGetClientById(clientId);
-        
-        return client != null ? client : null;
+        return _operationService.TryGetClientById(clientId);
     }
     
     private static QueueOrderItem ToQueueOrderItem(QueueOrderSummary summary)

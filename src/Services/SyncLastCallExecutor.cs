@@ -12,8 +12,7 @@ namespace Plugin.App.Services
         private bool _isRunning;
         private Action _lastPendingCall;
         private string _lastPendingContext;
-        private readonly object _lock = new 
-            object();
+        private readonly object _lock = new object();
 
         public SyncLastCallExecutor(ILogger logger, string executorName = "Executor")
         {
@@ -32,8 +31,6 @@ namespace Plugin.App.Services
             
             _logger.Debug("[{Name}] Новый вызов: {Context}", _executorName, context);
             
-            bool shouldRunImmediately;
-            
             lock (_lock)
             {
                 if (_isRunning)
@@ -45,12 +42,6 @@ namespace Plugin.App.Services
                 }
                 
                 _isRunning = true;
-                shouldRunImmediately = true;
-            }
-            
-            if (!shouldRunImmediately)
-            {
-                return;
             }
             
             var thread = new Thread(() =>
